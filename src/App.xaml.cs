@@ -68,6 +68,14 @@ public partial class App : Application
     }
 }
 
+internal enum SetupCommand
+{
+    Gui,
+    SelfCheck,
+    SilentInstallOrUpdate,
+    Invalid
+}
+
 internal static class SetupCommandLine
 {
     public static SetupCommand Parse(System.Collections.Generic.IEnumerable<string> args)
