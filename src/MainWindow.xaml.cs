@@ -27,6 +27,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        StageList.ItemsSource = stages;
         ResetStages();
     }
 
@@ -52,13 +53,13 @@ public partial class MainWindow : Window
     {
         context = SetupContext.Detect();
         firstTimeSetupLink = context.TryReadFirstTimeSetupLink();
-        // Until a run has finished, none of the completion buttons show, not even Close.
+        // Until a run has finished, none of the completion buttons show. Close stays, so the first
+        // page can be left.
         if (!setupFinished)
         {
             OpenSetupLinkButton.Visibility = Visibility.Collapsed;
             CopySetupLinkButton.Visibility = Visibility.Collapsed;
             OpenAppButton.Visibility = Visibility.Collapsed;
-            CloseButton.Visibility = Visibility.Collapsed;
         }
     }
 
