@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 
@@ -78,7 +79,7 @@ internal enum SetupCommand
 
 internal static class SetupCommandLine
 {
-    public static SetupCommand Parse(System.Collections.Generic.IEnumerable<string> args)
+    public static SetupCommand Parse(IEnumerable<string> args)
     {
         var normalized = args
             .Select(arg => arg.Trim())

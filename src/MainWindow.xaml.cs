@@ -295,7 +295,7 @@ public partial class MainWindow : Window
     {
         if (!string.IsNullOrWhiteSpace(firstTimeSetupLink))
         {
-            System.Windows.Clipboard.SetText(firstTimeSetupLink);
+            Clipboard.SetText(firstTimeSetupLink);
         }
     }
 
@@ -332,10 +332,10 @@ public partial class MainWindow : Window
 /// </summary>
 internal sealed class SetupStage : INotifyPropertyChanged
 {
-    private static readonly Brush PendingBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x8a, 0x9b, 0x92));
-    private static readonly Brush ActiveBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x16, 0x88, 0x4f));
-    private static readonly Brush DoneBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x12, 0x36, 0x29));
-    private static readonly Brush SkippedBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xb9, 0x87, 0x2b));
+    private static readonly Brush PendingBrush = new SolidColorBrush(Color.FromRgb(0x8a, 0x9b, 0x92));
+    private static readonly Brush ActiveBrush = new SolidColorBrush(Color.FromRgb(0x16, 0x88, 0x4f));
+    private static readonly Brush DoneBrush = new SolidColorBrush(Color.FromRgb(0x12, 0x36, 0x29));
+    private static readonly Brush SkippedBrush = new SolidColorBrush(Color.FromRgb(0xb9, 0x87, 0x2b));
 
     private string detail;
     /// <summary>
