@@ -14,11 +14,11 @@ public partial class App : Application
         // anything.
         if (e.Args.Any(arg => string.Equals(arg, "--setup-silent-argument-self-check", StringComparison.OrdinalIgnoreCase)))
         {
-            var optionalArguments = e.Args
+            var remainingArguments = e.Args
                 .Where(arg => !string.Equals(arg, "--setup-silent-argument-self-check", StringComparison.OrdinalIgnoreCase))
                 .ToArray();
             // If nothing remains, the arguments parse as Gui, so the exit code is 1.
-            Terminate(SetupCommandLine.Parse(optionalArguments) == SetupCommand.SilentInstallOrUpdate ? 0 : 1);
+            Terminate(SetupCommandLine.Parse(remainingArguments) == SetupCommand.SilentInstallOrUpdate ? 0 : 1);
             return;
         }
 
